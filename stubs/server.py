@@ -33,7 +33,8 @@ def manifest():
     root, files = os.path.join(DATA, "client"), []
     for folder, _, names in os.walk(root):
         for name in names:
-            body = read(folder, name)
+            with open(os.path.join(folder, name), "rb") as f:
+                body = f.read()
             files.append({"path": os.path.relpath(os.path.join(folder, name), root).replace(os.sep, "/"),
                           "size": len(body), "sha256": hashlib.sha256(body).hexdigest()})
     return {"version": read("client", "mixmaster.cfg").decode().strip(), "files": sorted(files, key=lambda f: f["path"])}
@@ -67,6 +68,9 @@ def base64url(data):
 
 
 class Handler(BaseHTTPRequestHandler):
+    timeout = 30
+    protocol_version = "HTTP/1.1"
+
     def reply(self, body, kind="application/json", status=200):
         body = json.dumps(body, ensure_ascii=False).encode() if isinstance(body, dict) else body
         self.send_response(status)
@@ -124,8 +128,15 @@ class Handler(BaseHTTPRequestHandler):
         self.missing()
 
 
+class Server(ThreadingHTTPServer):
+    daemon_threads = True
+
+    def get_request(self):
+        """The TLS handshake runs in the request's own thread, so a client that stalls in it holds up no other."""
+        connection, address = super().get_request()
+        return context.wrap_socket(connection, server_side=True, do_handshake_on_connect=False), address
+
+
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
 context.load_cert_chain(CERT, KEY)
-server = ThreadingHTTPServer(("127.0.0.1", 443), Handler)
-server.socket = context.wrap_socket(server.socket, server_side=True)
-server.serve_forever()
+Server(("127.0.0.1", 443), Handler).serve_forever()

@@ -20,7 +20,19 @@ public abstract class LauncherTest : IDisposable
     protected readonly string Served = Environment.GetEnvironmentVariable("STANDIN_DATA");
     protected string Game { get { return Path.Combine(Data, "game"); } }
     internal LoginForm Form;
-    private Thread ui;
+    /// <summary>
+    /// One UI thread serves every test in turn: Mono's WinForms posts async continuations to the
+    /// first UI thread it saw, so a launcher on a later thread would never resume.
+    /// </summary>
+    private static readonly System.Collections.Concurrent.BlockingCollection<string[]> Launches = StartUiThread();
+    private static readonly AutoResetEvent Closed = new AutoResetEvent(false);
+    private static System.Collections.Concurrent.BlockingCollection<string[]> StartUiThread()
+    {
+        var launches = new System.Collections.Concurrent.BlockingCollection<string[]>();
+        Thread ui = new Thread(() => { foreach (string[] args in launches.GetConsumingEnumerable()) { try { typeof(LoginForm).Assembly.EntryPoint.Invoke(null, new object[] { args }); } finally { Closed.Set(); } } }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA); ui.Start();
+        return launches;
+    }
 
     protected LauncherTest()
     {
@@ -38,8 +50,7 @@ public abstract class LauncherTest : IDisposable
     /// </summary>
     protected void Open(params string[] args)
     {
-        ui = new Thread(() => typeof(LoginForm).Assembly.EntryPoint.Invoke(null, new object[] { args }));
-        ui.SetApartmentState(ApartmentState.STA); ui.Start();
+        Closed.Reset(); Launches.Add(args);
         Wait(() => (Form = Application.OpenForms.OfType<LoginForm>().FirstOrDefault()) != null && Form.IsHandleCreated && On(() => Form.Visible));
     }
     protected void Reopen(params string[] args) { Close(); Form = null; Open(args); }
@@ -52,7 +63,7 @@ public abstract class LauncherTest : IDisposable
     /// <summary>
     /// Clicks without waiting, since a handler may open a message box.
     /// </summary>
-    protected void Click(string text) { IButtonControl button = (IButtonControl)Find(text); Form.BeginInvoke((Action)(() => button.PerformClick())); }
+    protected void Click(string text) { IButtonControl button = (IButtonControl)Find(text); Wait(() => !Field<bool>("busy")); Form.BeginInvoke((Action)(() => button.PerformClick())); }
     protected void Type(string field, string text) { Control box = Field<Control>(field); Do(() => box.Text = text); }
     protected void Check(string text, bool value) { CheckBox box = (CheckBox)Find(text); Do(() => box.Checked = value); }
     protected void WaitStatus(string start) { Wait(() => Text("status").StartsWith(start)); }
@@ -71,17 +82,18 @@ public abstract class LauncherTest : IDisposable
         Stopwatch watch = Stopwatch.StartNew();
         while (!done()) { if (watch.Elapsed.TotalSeconds > seconds) throw new TimeoutException(); Thread.Sleep(100); }
     }
+    protected string ClientFile(string relative) { return Path.Combine(Served, "client", relative); }
     protected void Patched() { IntegratedLauncher.SelectGameFolder(Game); Open("--updated"); WaitStatus("준비 완료"); }
     /// <summary>
     /// Starts the game stand-in from the game folder, as the launcher would, and returns it.
     /// </summary>
-    protected Process StartGame(string name = "Mixmaster.exe") { return Process.Start(new ProcessStartInfo(Path.Combine(Game, name), "test") { UseShellExecute = false }); }
+    protected Process StartGame() { return Process.Start(new ProcessStartInfo(Path.Combine(Game, "Mixmaster.exe"), "test") { UseShellExecute = false }); }
     private void Close()
     {
         if (Form == null) return;
         Wait(() => Form.IsDisposed || !Field<bool>("busy"));
         try { Do(Form.Close); } catch (ObjectDisposedException) { } catch (InvalidOperationException) { }
-        ui.Join(30000);
+        Closed.WaitOne(30000);
     }
     public void Dispose()
     {
