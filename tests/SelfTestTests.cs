@@ -7,7 +7,7 @@ public sealed class SelfTestTests
     [Fact]
     public void SelfTestSwitchExitsZero()
     {
-        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(IntegratedLauncher.Root, "Brasserie.exe") + "\" --self-test") { UseShellExecute = false, RedirectStandardOutput = true };
+        var start = new ProcessStartInfo("mono", "\"" + typeof(LoginForm).Assembly.Location + "\" --self-test") { UseShellExecute = false, RedirectStandardOutput = true };
         using (Process process = Process.Start(start))
         {
             string output = process.StandardOutput.ReadToEnd(); process.WaitForExit();
