@@ -9,7 +9,8 @@ apt-get update -q >/dev/null
 DEBIAN_FRONTEND=noninteractive apt-get install -y -q mono-complete xvfb xauth libgdiplus ca-certificates-mono fonts-nanum openssl gcc curl >/dev/null
 mkdir -p "$build"
 if [ ! -f "$build/server.crt" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Brasserie stand-in CA" -keyout "$build/ca.key" -out "$build/ca.crt" 2>/dev/null
+  # A name of its own for each CA: Mono's store keeps one certificate per subject, so a new CA under an old name would go unused.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Brasserie stand-in CA $(date +%s%N)" -keyout "$build/ca.key" -out "$build/ca.crt" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=game-portal.example" -keyout "$build/server.key" -out "$build/server.csr" 2>/dev/null
   printf 'subjectAltName=DNS:game-portal.example,DNS:mobile-service.example\n' > "$build/san.ext"
   openssl x509 -req -in "$build/server.csr" -CA "$build/ca.crt" -CAkey "$build/ca.key" -CAcreateserial -days 825 -extfile "$build/san.ext" -out "$build/server.crt" 2>/dev/null
