@@ -113,7 +113,7 @@ internal sealed class ClientFile { public string path { get; set; } public long 
 internal static class IntegratedLauncher
 {
     internal const string Portal = "https://game-portal.example";
-    internal static readonly RequestCachePolicy NoCache = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
+    private static readonly RequestCachePolicy NoCache = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
     internal static string Root = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
     internal static string GameRoot = Root;
     internal static IProgress<TransferStatus> TransferProgress;
@@ -160,8 +160,12 @@ internal static class IntegratedLauncher
     }
     internal static async Task<string> DownloadPatchNotes(string url)
     {
-        using (NetworkClient client = new NetworkClient()) { client.Encoding = Encoding.UTF8; client.CachePolicy = NoCache; return NormalizePatchNotes(await client.DownloadStringTaskAsync(url ?? Portal + "/launcher/patch-notes.txt")); }
+        return NormalizePatchNotes(await DownloadText(new Uri(url ?? Portal + "/launcher/patch-notes.txt")));
     }
+    /// <summary>
+    /// UTF-8 text fetched past any cache, so a changed file on the server is seen at once.
+    /// </summary>
+    internal static async Task<string> DownloadText(Uri source) { using (NetworkClient client = new NetworkClient()) { client.Encoding = Encoding.UTF8; client.CachePolicy = NoCache; return await client.DownloadStringTaskAsync(source); } }
     internal static Task<string> PrepareClient(IProgress<string> status, string manifestUrl, string root) { return SyncClient(status, manifestUrl, root, false); }
     internal static Task<string> RepairClient(IProgress<string> status, string manifestUrl) { return SyncClient(status, manifestUrl, null, true); }
     /// <summary>
@@ -171,8 +175,7 @@ internal static class IntegratedLauncher
     private static async Task<string> SyncClient(IProgress<string> status, string manifestUrl, string root, bool repair)
     {
         Uri manifestUri = new Uri(manifestUrl ?? Portal + "/launcher/manifest.json"); root = Path.GetFullPath(root ?? GameRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        ClientManifest manifest;
-        using (NetworkClient client = new NetworkClient()) { client.Encoding = Encoding.UTF8; client.CachePolicy = NoCache; manifest = new JavaScriptSerializer().Deserialize<ClientManifest>(await client.DownloadStringTaskAsync(manifestUri)); }
+        ClientManifest manifest = new JavaScriptSerializer().Deserialize<ClientManifest>(await DownloadText(manifestUri));
         if (manifest == null || manifest.files == null || !Regex.IsMatch(manifest.version ?? "", @"^[0-9]+\.[0-9]{5}$")) throw new InvalidDataException("패치 정보를 확인하지 못했습니다.");
         for (int i = 0; i < manifest.files.Count; i++)
         {

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -15,8 +14,7 @@ internal static class LauncherSelfUpdate
         {
             status("접속기 업데이트 확인 중…");
             Uri latest = new Uri(IntegratedLauncher.Portal + "/launcher/launcher.json");
-            LauncherRelease release;
-            using (NetworkClient client = new NetworkClient()) { client.Encoding = Encoding.UTF8; client.CachePolicy = IntegratedLauncher.NoCache; release = new JavaScriptSerializer().Deserialize<LauncherRelease>(await client.DownloadStringTaskAsync(latest)); }
+            LauncherRelease release = new JavaScriptSerializer().Deserialize<LauncherRelease>(await IntegratedLauncher.DownloadText(latest));
             Version version;
             if (release == null || release.url == null || release.size <= 0 || !Version.TryParse(release.version, out version) || !Regex.IsMatch(release.sha256 ?? "", "^[a-f0-9]{64}$")) throw new InvalidDataException("접속기 업데이트 정보가 올바르지 않습니다.");
             if (version <= Assembly.GetExecutingAssembly().GetName().Version) return false;
