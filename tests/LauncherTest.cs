@@ -66,7 +66,7 @@ public abstract class LauncherTest : IDisposable
     protected void Click(string text) { IButtonControl button = (IButtonControl)Find(text); Wait(() => !Field<bool>("busy")); Form.BeginInvoke((Action)(() => button.PerformClick())); }
     protected void Type(string field, string text) { Control box = Field<Control>(field); Do(() => box.Text = text); }
     protected void Check(string text, bool value) { CheckBox box = (CheckBox)Find(text); Do(() => box.Checked = value); }
-    protected void WaitStatus(string start) { Wait(() => Text("status").StartsWith(start)); }
+    protected void WaitStatus(string start) { try { Wait(() => Text("status").StartsWith(start)); } catch (TimeoutException) { throw new TimeoutException("status: " + Text("status") + " " + Field<string>("lastIssue")); } }
     /// <summary>
     /// Waits for a message box and closes it, returning the launcher's last recorded issue.
     /// </summary>
@@ -88,12 +88,14 @@ public abstract class LauncherTest : IDisposable
     /// Starts the game stand-in from the game folder, as the launcher would, and returns it.
     /// </summary>
     protected Process StartGame() { return Process.Start(new ProcessStartInfo(Path.Combine(Game, "Mixmaster.exe"), "test") { UseShellExecute = false }); }
+    /// <summary>
+    /// The launcher refuses to close while busy, and auto-launch can make it busy again, so closing
+    /// is asked again until Program.Main has returned.
+    /// </summary>
     private void Close()
     {
         if (Form == null) return;
-        Wait(() => Form.IsDisposed || !Field<bool>("busy"));
-        try { Do(Form.Close); } catch (ObjectDisposedException) { } catch (InvalidOperationException) { }
-        Closed.WaitOne(30000);
+        Wait(() => { try { if (!Field<bool>("busy")) Do(Form.Close); } catch (ObjectDisposedException) { } catch (InvalidOperationException) { } return Closed.WaitOne(500); });
     }
     public void Dispose()
     {
