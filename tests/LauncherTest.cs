@@ -90,12 +90,13 @@ public abstract class LauncherTest : IDisposable
     protected Process StartGame() { return Process.Start(new ProcessStartInfo(Path.Combine(Game, "Mixmaster.exe"), "test") { UseShellExecute = false }); }
     /// <summary>
     /// The launcher refuses to close while busy, and auto-launch can make it busy again, so closing
-    /// is asked again until Program.Main has returned.
+    /// is asked again until Program.Main has returned. A message box a failed test left open goes
+    /// first, so the next test gets a launcher of its own.
     /// </summary>
     private void Close()
     {
         if (Form == null) return;
-        Wait(() => { try { if (!Field<bool>("busy")) Do(Form.Close); } catch (ObjectDisposedException) { } catch (InvalidOperationException) { } return Closed.WaitOne(500); });
+        Wait(() => { try { foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList()) box.Invoke((Action)box.Close); if (!Field<bool>("busy")) Do(Form.Close); } catch (ObjectDisposedException) { } catch (InvalidOperationException) { } return Closed.WaitOne(500); });
     }
     public void Dispose()
     {
