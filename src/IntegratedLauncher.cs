@@ -188,6 +188,8 @@ internal static class IntegratedLauncher
             if (File.Exists(target) && (IsPersonalSetting(file.path) || (new FileInfo(target).Length == file.size && (!repair || await Task.Run(() => Hash(target)) == file.sha256)))) continue;
             await Download(new Uri(manifestUri, "client/" + file.path), target, file.size, file.sha256);
         }
+        // Progress posts its reports, so the last one is let through before the caller's own status.
+        await Task.Yield();
         return manifest.version;
     }
     /// <summary>
