@@ -6,8 +6,6 @@ using Xunit;
 
 public sealed class ClientTests : LauncherTest
 {
-    private string Item { get { return Path.Combine(Game, "Data", "script", "item.sct"); } }
-
     [Fact]
     public void RepairRefetchesBrokenAndMissingFilesAndKeepsPersonalSettings()
     {

@@ -19,6 +19,7 @@ public abstract class LauncherTest : IDisposable
     protected readonly string Data = Path.Combine(Path.GetTempPath(), "brasserie-test-" + Guid.NewGuid().ToString("N"));
     protected readonly string Served = Environment.GetEnvironmentVariable("STANDIN_DATA");
     protected string Game { get { return Path.Combine(Data, "game"); } }
+    protected string Item { get { return Path.Combine(Game, "Data", "script", "item.sct"); } }
     internal LoginForm Form;
     /// <summary>
     /// One UI thread serves every test in turn: Mono's WinForms posts async continuations to the

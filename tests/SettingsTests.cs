@@ -69,9 +69,8 @@ public sealed class SettingsTests : LauncherTest
         CheckBox notify = (CheckBox)Find("완료 알림");
         Assert.False(On(() => notify.Checked));
         Assert.Equal(new System.Drawing.Point(saved.X, saved.Y), On(() => Form.Location));
-        string item = Path.Combine(Game, "Data", "script", "item.sct");
-        WaitStatus("준비 완료"); File.AppendAllText(item, "x"); Click("패치 확인");
-        Wait(() => IntegratedLauncher.Hash(ClientFile("Data/script/item.sct")) == IntegratedLauncher.Hash(item) && !Field<bool>("busy"));
+        WaitStatus("준비 완료"); File.AppendAllText(Item, "x"); Click("패치 확인");
+        Wait(() => IntegratedLauncher.Hash(ClientFile("Data/script/item.sct")) == IntegratedLauncher.Hash(Item) && !Field<bool>("busy"));
         Assert.False(Field<NotifyIcon>("notificationIcon").Visible);
     }
 
