@@ -113,6 +113,10 @@ internal sealed class ClientFile { public string path { get; set; } public long 
 internal static class IntegratedLauncher
 {
     internal const string Portal = "https://game-portal.example";
+    /// <summary>
+    /// A client version as the manifest gives it and the game takes it, such as 1.00001.
+    /// </summary>
+    private const string ClientVersion = @"^[0-9]+\.[0-9]{5}$";
     private static readonly RequestCachePolicy NoCache = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
     internal static string Root = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
     internal static string GameRoot = Root;
@@ -176,7 +180,7 @@ internal static class IntegratedLauncher
     {
         Uri manifestUri = new Uri(manifestUrl ?? Portal + "/launcher/manifest.json"); root = Path.GetFullPath(root ?? GameRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         ClientManifest manifest = new JavaScriptSerializer().Deserialize<ClientManifest>(await DownloadText(manifestUri));
-        if (manifest == null || manifest.files == null || !Regex.IsMatch(manifest.version ?? "", @"^[0-9]+\.[0-9]{5}$")) throw new InvalidDataException("패치 정보를 확인하지 못했습니다.");
+        if (manifest == null || manifest.files == null || !Regex.IsMatch(manifest.version ?? "", ClientVersion)) throw new InvalidDataException("패치 정보를 확인하지 못했습니다.");
         for (int i = 0; i < manifest.files.Count; i++)
         {
             ClientFile file = manifest.files[i];
@@ -235,7 +239,7 @@ internal static class IntegratedLauncher
         if (!Regex.IsMatch(id, "^[A-Za-z0-9_]{1,20}$")) throw new ArgumentException("아이디는 영문, 숫자, 밑줄로 20자까지 입력해 주세요.");
         if (string.IsNullOrEmpty(password)) throw new ArgumentException("비밀번호를 입력해 주세요.");
         if (password.Length > 32 || password.Any(c => c == '"' || c == '\\' || char.IsControl(c))) throw new ArgumentException("비밀번호에 사용할 수 없는 문자가 있습니다.");
-        if (!Regex.IsMatch(version ?? "", @"^[0-9]+\.[0-9]{5}$")) throw new InvalidDataException("클라이언트 버전을 확인하지 못했습니다. 패치 확인을 눌러 주세요.");
+        if (!Regex.IsMatch(version ?? "", ClientVersion)) throw new InvalidDataException("클라이언트 버전을 확인하지 못했습니다. 패치 확인을 눌러 주세요.");
         return version + " " + id + " \"" + password + "\"";
     }
     internal static async Task<bool> Authenticate(string id, string password)
