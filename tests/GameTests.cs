@@ -21,8 +21,10 @@ public sealed class GameTests : LauncherTest
         ComboBox mode = Field<ComboBox>("displayMode"); Do(() => mode.SelectedIndex = 1);
         Click("게임 시작");
         WaitStatus("게임 실행 · 휴대폰에서");
-        Assert.Equal("1.00001 tester brasserie123 fullscreen", File.ReadAllText(Path.Combine(Game, "Mixmaster.exe.log")).Trim());
-        Assert.Single(Directory.GetFiles(Path.Combine(Data, "BrasserieMobile"), "BrasserieMobilePC.exe.log", SearchOption.AllDirectories));
+        // The stand-ins write their logs once they run, which may come after the status.
+        string log = Path.Combine(Game, "Mixmaster.exe.log");
+        Wait(() => File.Exists(log) && File.ReadAllText(log).EndsWith("\n") && HelperLogs().Length == 1);
+        Assert.Equal("1.00001 tester brasserie123 fullscreen", File.ReadAllText(log).Trim());
         Assert.NotNull(compatibility.GetValue(null));
         Assert.Equal("", Text("password"));
     }
@@ -67,8 +69,11 @@ public sealed class GameTests : LauncherTest
         Assert.StartsWith("모바일 연결 준비 완료", Text("status"));
         Assert.True(oldHelper.HasExited);
         Assert.Contains("\"pid\":" + game.Id, MobileLauncherSupport.LoadDeviceTicket());
-        Assert.Single(Directory.GetFiles(Path.Combine(Data, "BrasserieMobile"), "BrasserieMobilePC.exe.log", SearchOption.AllDirectories).Where(log => !log.StartsWith(old)));
+        Wait(() => HelperLogs().Any(log => !log.StartsWith(old)));
+        Assert.Single(HelperLogs(), log => !log.StartsWith(old));
     }
+
+    private string[] HelperLogs() { return Directory.GetFiles(Path.Combine(Data, "BrasserieMobile"), "BrasserieMobilePC.exe.log", SearchOption.AllDirectories); }
 
     [Fact]
     public async Task RefusedSignInAndExpiredTicketsGiveNoTicket()

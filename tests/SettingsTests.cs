@@ -68,7 +68,8 @@ public sealed class SettingsTests : LauncherTest
         Assert.False(saved.Notifications); Assert.True(saved.HasPosition);
         CheckBox notify = (CheckBox)Find("완료 알림");
         Assert.False(On(() => notify.Checked));
-        Assert.Equal(new System.Drawing.Point(saved.X, saved.Y), On(() => Form.Location));
+        // The position is restored when the window is first shown, which may come after it is visible.
+        Wait(() => On(() => Form.Location) == new System.Drawing.Point(saved.X, saved.Y));
         WaitStatus("준비 완료"); File.AppendAllText(Item, "x"); Click("패치 확인");
         Wait(() => IntegratedLauncher.Hash(ClientFile("Data/script/item.sct")) == IntegratedLauncher.Hash(Item) && !Field<bool>("busy"));
         Assert.False(Field<NotifyIcon>("notificationIcon").Visible);
