@@ -28,7 +28,7 @@ public sealed class ClientTests : LauncherTest
         Type("user", "tester"); Type("password", "brasserie123"); Check("패치 후 실행", true);
         Click("패치 확인");
         Wait(() => IntegratedLauncher.Hash(ClientFile("Data/script/item.sct")) == IntegratedLauncher.Hash(Item));
-        Wait(() => Application.OpenForms.Cast<Form>().ToList().Any(f => f.Text == "패치가 완료되었습니다."));
+        Wait(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == "패치가 완료되었습니다."));
         Wait(() => File.Exists(Path.Combine(Game, "Mixmaster.exe.log")));
         Assert.True(LauncherExtras.Load().AutoLaunch);
     }
