@@ -99,11 +99,15 @@ public abstract class LauncherTest : IDisposable
         if (Form == null) return;
         Wait(() => { try { foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList()) box.Invoke((Action)box.Close); if (!Field<bool>("busy")) Do(Form.Close); } catch (ObjectDisposedException) { } catch (InvalidOperationException) { } return Closed.WaitOne(500); });
     }
+    /// <summary>
+    /// A process's arguments, NUL-separated, or "" once it has gone.
+    /// </summary>
+    protected static string CommandLine(Process process) { try { return File.ReadAllText("/proc/" + process.Id + "/cmdline"); } catch (IOException) { return ""; } }
     public void Dispose()
     {
         Close();
         // Every process started from this test's folders is ended by its id.
-        foreach (Process process in Process.GetProcesses()) using (process) try { if (File.ReadAllText("/proc/" + process.Id + "/cmdline").Contains(Data)) process.Kill(); } catch (IOException) { } catch (InvalidOperationException) { } catch (UnauthorizedAccessException) { }
+        foreach (Process process in Process.GetProcesses()) using (process) try { if (CommandLine(process).Contains(Data)) process.Kill(); } catch (InvalidOperationException) { } catch (UnauthorizedAccessException) { }
         Thread.Sleep(200);
         try { Directory.Delete(Data, true); } catch (IOException) { }
     }

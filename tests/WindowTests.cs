@@ -53,7 +53,7 @@ public sealed class WindowTests : LauncherTest
             try { Wait(() => Form.IsDisposed, 20); } catch (TimeoutException) { throw new Exception(Text("status")); }
             Assert.Equal(IntegratedLauncher.Hash(newer), IntegratedLauncher.Hash(exe));
             Assert.True(File.Exists(exe + ".old"));
-            Wait(() => Process.GetProcesses().Any(p => { try { return File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(exe + "\0--updated"); } catch (IOException) { return false; } }));
+            Wait(() => Process.GetProcesses().Any(p => CommandLine(p).Contains(exe + "\0--updated")));
         }
         finally { File.Delete(newer); }
     }
