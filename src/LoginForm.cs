@@ -53,6 +53,7 @@ internal sealed class LoginForm : Form
     private bool infoLoading;
     private bool didTransfer;
     private bool extrasPreview;
+    private bool reloadingProfiles;
     private string lastIssue = "";
 
     public LoginForm(bool preview = false, bool skipLauncherUpdate = false)
@@ -339,9 +340,10 @@ internal sealed class LoginForm : Form
         displayMode.SelectedIndexChanged += delegate { if (extrasPreview) return; preferences.Fullscreen = displayMode.SelectedIndex == 1; SavePreferences(); };
         profilePicker = new ComboBox { Bounds = new Rectangle(589, 324, 220, 26), DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("맑은 고딕", 9), AccessibleName = "계정 프로필 선택" }; Controls.Add(profilePicker);
         Button profileSave = ButtonAt("저장", 816, 322, 50, 28), profileDelete = ButtonAt("삭제", 873, 322, 50, 28); ReloadProfiles(null);
-        // Index 0 is the placeholder item and never matches a profile. A password that cannot be
+        // Index 0 is the placeholder item and never matches a profile, and ReloadProfiles' own
+        // reselection loads nothing, so a save keeps what was typed. A password that cannot be
         // decrypted loads as empty and unchecks password saving.
-        profilePicker.SelectedIndexChanged += delegate { if (profilePicker.SelectedIndex <= 0) return; AccountProfile profile = preferences.Profiles.FirstOrDefault(x => x.User == (string)profilePicker.SelectedItem); if (profile == null) return; string savedPassword = ""; try { savedPassword = LauncherExtras.Unprotect(profile.EncryptedPassword); } catch (CryptographicException) { } catch (FormatException) { } user.Text = profile.User; rememberId.Checked = true; rememberPassword.Checked = savedPassword.Length > 0; password.Text = savedPassword; };
+        profilePicker.SelectedIndexChanged += delegate { if (reloadingProfiles || profilePicker.SelectedIndex <= 0) return; AccountProfile profile = preferences.Profiles.FirstOrDefault(x => x.User == (string)profilePicker.SelectedItem); if (profile == null) return; string savedPassword = ""; try { savedPassword = LauncherExtras.Unprotect(profile.EncryptedPassword); } catch (CryptographicException) { } catch (FormatException) { } user.Text = profile.User; rememberId.Checked = true; rememberPassword.Checked = savedPassword.Length > 0; password.Text = savedPassword; };
         profileSave.Enabled = profileDelete.Enabled = !preview;
         profileSave.Click += delegate {
             try {
@@ -429,7 +431,7 @@ internal sealed class LoginForm : Form
     /// Item 0 is always the placeholder. The given ID is reselected if it still exists, otherwise
     /// the placeholder is selected.
     /// </summary>
-    private void ReloadProfiles(string selected) { profilePicker.Items.Clear(); profilePicker.Items.Add("계정 프로필 선택"); foreach (AccountProfile profile in preferences.Profiles) profilePicker.Items.Add(profile.User); profilePicker.SelectedIndex = selected != null && profilePicker.Items.Contains(selected) ? profilePicker.Items.IndexOf(selected) : 0; }
+    private void ReloadProfiles(string selected) { reloadingProfiles = true; profilePicker.Items.Clear(); profilePicker.Items.Add("계정 프로필 선택"); foreach (AccountProfile profile in preferences.Profiles) profilePicker.Items.Add(profile.User); profilePicker.SelectedIndex = selected != null && profilePicker.Items.Contains(selected) ? profilePicker.Items.IndexOf(selected) : 0; reloadingProfiles = false; }
     /// <summary>
     /// The null checks keep the stored values when this runs before the checkboxes are built.
     /// Preview never writes settings.
