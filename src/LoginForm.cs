@@ -380,7 +380,7 @@ internal sealed class LoginForm : Form
             try { Process[] running = Process.GetProcessesByName("Mixmaster"); if (running.Length != 1) throw new IOException("연결할 게임을 한 개 실행한 뒤 다시 눌러 주세요."); status.Text = "모바일 연결 준비 중…"; await MobileLauncherSupport.Start(user.Text.Trim(), password.Text, running[0].Id); status.Text = "모바일 연결 준비 완료 · 휴대폰에서 같은 게임 계정으로 로그인하세요."; OpenSite("/mobile/"); } catch (Exception exception) { ShowFeatureError(exception); }
             finally { SetBusy(false); }
         };
-        Button dictionary = UtilityButton(extras, "캐시샵", 18, 135, 146, 29); dictionary.Click += delegate { OpenSite("/brasserie-shop.php"); };
+        Button shop = UtilityButton(extras, "캐시샵", 18, 135, 146, 29); shop.Click += delegate { OpenSite("/brasserie-shop.php"); };
         Button ranking = UtilityButton(extras, "랭킹", 178, 135, 146, 29); ranking.Click += delegate { OpenSite("/brasserie-ranking.php"); };
         Button guideSite = UtilityButton(extras, "가이드", 338, 135, 144, 29); guideSite.Click += delegate { OpenSite("/#guide"); };
         notifyCompletion = UtilityCheck(extras, "완료 알림", 18, 181, 114, preferences.Notifications);
