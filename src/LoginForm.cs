@@ -326,12 +326,12 @@ internal sealed class LoginForm : Form
         extrasPreview = preview;
         preferences = preview ? new LauncherPreferences() : LauncherExtras.Load(); extraTips = new ToolTip();
         // The subtitle label is hidden because the server state label takes its position.
-        foreach (object item in Controls) { Control control = (Control)item; if (control.Text == "BRASSERIE · GAME LAUNCHER") control.Visible = false; }
+        foreach (Control control in Controls) if (control.Text == "BRASSERIE · GAME LAUNCHER") control.Visible = false;
         serverState = new Label { Bounds = new Rectangle(589, 84, 334, 21), Text = preview ? "서버 상태 · 미리보기" : "서버 상태를 확인하는 중…", Font = new Font("맑은 고딕", 10, FontStyle.Bold), ForeColor = Color.FromArgb(48, 106, 84) };
         Controls.Add(serverState); runningGames = new Label { Bounds = new Rectangle(589, 107, 334, 20), Font = new Font("맑은 고딕", 9), ForeColor = Color.FromArgb(90, 105, 129) }; Controls.Add(runningGames);
         // The old "창 모드로 실행" heading is reused as the profile heading, and displayMode now holds
         // the window-mode choice.
-        foreach (object item in Controls) { Control control = (Control)item; if (control.Text == "창 모드로 실행") { control.Text = "계정 프로필"; control.Font = new Font("맑은 고딕", 9); } }
+        foreach (Control control in Controls) if (control.Text == "창 모드로 실행") { control.Text = "계정 프로필"; control.Font = new Font("맑은 고딕", 9); }
         displayMode = new ComboBox { Bounds = new Rectangle(760, 294, 163, 26), DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("맑은 고딕", 9), AccessibleName = "게임 화면 모드" };
         // SelectedIndex is set before the change handler is attached, so loading the saved mode
         // does not trigger a save.
@@ -359,7 +359,7 @@ internal sealed class LoginForm : Form
         };
         profileDelete.Click += delegate { if (profilePicker.SelectedIndex <= 0) return; string id = (string)profilePicker.SelectedItem; preferences.Profiles.RemoveAll(x => x.User == id); SavePreferences(); ReloadProfiles(null); status.Text = "선택한 계정 프로필을 삭제했습니다."; };
         extraTips.SetToolTip(profileSave, "아이디를 프로필로 저장합니다. 비밀번호 저장을 체크한 경우에만 암호화하여 함께 보관합니다.");
-        foreach (object item in notesPanel.Controls) { Control control = (Control)item; if (control is Label && control.Text == "패치 내역") control.Text = "업데이트 · 소식"; }
+        foreach (Control control in notesPanel.Controls) if (control is Label && control.Text == "패치 내역") control.Text = "업데이트 · 소식";
         TabControl tabs = new TabControl { Bounds = new Rectangle(16, 77, 470, 280), AccessibleName = "공지와 이용 안내" };
         TabPage updates = new TabPage("패치 내역"), events = new TabPage("이벤트 일정"), guide = new TabPage("이용 가이드");
         tabs.TabPages.AddRange(new TabPage[] { updates, events, guide }); notesPanel.Controls.Add(tabs);
