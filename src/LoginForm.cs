@@ -514,7 +514,7 @@ internal sealed class LoginForm : Form
         diagnostic.AppendLine("설치 폴더: " + IntegratedLauncher.GameRoot); diagnostic.AppendLine("서버 안내: " + serverState.Text);
         // The version is written only when it fits the expected numeric pattern, so arbitrary file
         // content never reaches the report.
-        string installedVersion = Path.Combine(IntegratedLauncher.GameRoot, "mixmaster.cfg"); if (File.Exists(installedVersion)) { string logicalVersion = File.ReadAllText(installedVersion, Encoding.ASCII).Trim(); if (Regex.IsMatch(logicalVersion, @"^(?:ver)?[0-9]+\.[0-9]{5}$")) diagnostic.AppendLine("게임 버전: " + logicalVersion); }
+        string versionFile = Path.Combine(IntegratedLauncher.GameRoot, "mixmaster.cfg"); if (File.Exists(versionFile)) { string gameVersion = File.ReadAllText(versionFile, Encoding.ASCII).Trim(); if (Regex.IsMatch(gameVersion, @"^(?:ver)?[0-9]+\.[0-9]{5}$")) diagnostic.AppendLine("게임 버전: " + gameVersion); }
         string[] files = { "Mixmaster.exe", "TESTE.dll", "Brasserie.dll", "ina_probe.dll", @"Data/script/item.sct", @"Data/interface/game.ace" };
         foreach (string relative in files) { string path = Path.Combine(IntegratedLauncher.GameRoot, relative.Replace('/', Path.DirectorySeparatorChar)); diagnostic.AppendLine(relative + ": " + (File.Exists(path) ? "크기=" + new FileInfo(path).Length + " SHA256=" + IntegratedLauncher.Hash(path) : "없음")); }
         string scrubbedIssue = lastIssue;
