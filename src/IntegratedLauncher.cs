@@ -91,8 +91,8 @@ internal static class LauncherExtras
         // when the speed is positive and the received count does not exceed the total. Under 60
         // seconds it rounds up to whole seconds, otherwise to whole minutes. For example, 1 MB
         // left at 1 MB/s shows 1초, and 90 s left shows 2분.
-        double mbs = Math.Max(0, p.BytesPerSecond); string sizes = (p.Received / 1048576.0).ToString("0.0") + " MB" + (p.Total > 0 ? " / " + (p.Total / 1048576.0).ToString("0.0") + " MB" : ""); string eta = ""; if (mbs > 0 && p.Total >= p.Received) { double remaining = (p.Total - p.Received) / mbs; eta = " · 남은 시간 약 " + (remaining < 60 ? Math.Ceiling(remaining) + "초" : Math.Ceiling(remaining / 60) + "분"); }
-        return "현재 파일 " + sizes + " · " + (mbs / 1048576.0).ToString("0.0") + " MB/s" + eta;
+        double bytesPerSecond = Math.Max(0, p.BytesPerSecond); string sizes = (p.Received / 1048576.0).ToString("0.0") + " MB" + (p.Total > 0 ? " / " + (p.Total / 1048576.0).ToString("0.0") + " MB" : ""); string eta = ""; if (bytesPerSecond > 0 && p.Total >= p.Received) { double remaining = (p.Total - p.Received) / bytesPerSecond; eta = " · 남은 시간 약 " + (remaining < 60 ? Math.Ceiling(remaining) + "초" : Math.Ceiling(remaining / 60) + "분"); }
+        return "현재 파일 " + sizes + " · " + (bytesPerSecond / 1048576.0).ToString("0.0") + " MB/s" + eta;
     }
     internal static void SelfTest()
     {
