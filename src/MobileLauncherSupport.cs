@@ -43,11 +43,10 @@ internal static class MobileLauncherSupport
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(TicketPath));
+                    string next = TicketPath + ".next";
                     // The ticket is encrypted with DPAPI so only the same Windows user can read it
                     // back.
-                    byte[] protectedBytes = ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser);
-                    string next = TicketPath + ".next";
-                    File.WriteAllBytes(next, protectedBytes);
+                    File.WriteAllBytes(next, ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser));
                     // Writing to a side file and then replacing keeps the old ticket intact if the
                     // write fails.
                     if (File.Exists(TicketPath)) File.Replace(next, TicketPath, null);
@@ -110,8 +109,8 @@ internal static class MobileLauncherSupport
         string temp = Path.Combine(root, Guid.NewGuid().ToString("N") + ".zip");
         try
         {
-                using (NetworkClient file = new NetworkClient())
-            await file.DownloadFileTaskAsync("https://mobile-service.example/mobile/companion.zip?sha256=" + release.sha256, temp);
+            using (NetworkClient client = new NetworkClient())
+                await client.DownloadFileTaskAsync("https://mobile-service.example/mobile/companion.zip?sha256=" + release.sha256, temp);
             // Both the length and the SHA-256 of the download must match the release data before
             // anything is unpacked.
             if (new FileInfo(temp).Length != release.bytes || IntegratedLauncher.Hash(temp) != release.sha256)
