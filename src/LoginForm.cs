@@ -122,7 +122,7 @@ internal sealed class LoginForm : Form
         // The password is DPAPI-protected for the current Windows user, so another account cannot
         // decrypt it and gets a CryptographicException. The 1..32 length check matches the
         // password box's MaxLength of 32.
-        if (!preview && File.Exists(savedPassword)) try { byte[] encrypted = File.ReadAllBytes(savedPassword); string storedPassword = Encoding.UTF8.GetString(ProtectedData.Unprotect(encrypted, null, DataProtectionScope.CurrentUser)); if (storedPassword.Length > 0 && storedPassword.Length <= 32) { password.Text = storedPassword; rememberPassword.Checked = true; } } catch (IOException) { } catch (UnauthorizedAccessException) { } catch (CryptographicException) { }
+        if (!preview && File.Exists(savedPassword)) try { string storedPassword = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(savedPassword), null, DataProtectionScope.CurrentUser)); if (storedPassword.Length > 0 && storedPassword.Length <= 32) { password.Text = storedPassword; rememberPassword.Checked = true; } } catch (IOException) { } catch (UnauthorizedAccessException) { } catch (CryptographicException) { }
         LabelText("창 모드로 실행", 589, 301, 11, true);
         login = ButtonAt("게임 시작", 589, 372, 334, 49);
         login.Enabled = false;
