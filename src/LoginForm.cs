@@ -307,7 +307,7 @@ internal sealed class LoginForm : Form
         if (repairButton != null) repairButton.Enabled = !value && folderChosen && IntegratedLauncher.RunningGameCount() == 0;
         if (profilePicker != null) profilePicker.Enabled = !value;
     }
-    private void OpenSite(string path) { try { Process.Start(new ProcessStartInfo("https://game-portal.example" + path) { UseShellExecute = true }); } catch (Exception exception) { MessageBox.Show(this, exception.Message, "홈페이지"); } }
+    private void OpenSite(string path) { try { Process.Start(new ProcessStartInfo(IntegratedLauncher.Portal + path) { UseShellExecute = true }); } catch (Exception exception) { MessageBox.Show(this, exception.Message, "홈페이지"); } }
     private void LabelText(string text, int x, int y, int size, bool bold) { Controls.Add(new Label { Text = text, Location = new Point(x, y), AutoSize = true, ForeColor = Ink, Font = new Font("맑은 고딕", size, bold ? FontStyle.Bold : FontStyle.Regular) }); }
     /// <summary>
     /// These MaxLength values (20 for the ID, 32 for the password) are the limits the saved-ID and
@@ -448,7 +448,7 @@ internal sealed class LoginForm : Form
                 client.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                 // The tick count in the query gives each request a unique URL, which, together
                 // with NoCacheNoStore, avoids stale cached answers.
-                json = await client.DownloadStringTaskAsync("https://game-portal.example/launcher/launcher-info.php?t=" + DateTime.UtcNow.Ticks);
+                json = await client.DownloadStringTaskAsync(IntegratedLauncher.Portal + "/launcher/launcher-info.php?t=" + DateTime.UtcNow.Ticks);
             }
             // Replies over 131072 characters are rejected before parsing.
             if (json.Length > 131072) throw new InvalidDataException("서버 안내가 너무 깁니다.");
